@@ -9,6 +9,7 @@ namespace AutosarToolSelector.Tests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         static readonly string Stubs = Path.Combine(Root, "stubs");
+        static readonly string Explorer = Path.Combine(Stubs, "AutosarExplorer");
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
         string Arxml(string name, string version)
@@ -46,14 +47,14 @@ namespace AutosarToolSelector.Tests
         public void Autosar4FileOpensInExec64Build()
         {
             string file = Arxml("my model.arxml", "4-2-2");
-            Assert.Equal("AutosarExplorer Exec64 opened: " + file, Open(Path.Combine(Stubs, "AutosarExplorer"), file));
+            Assert.Equal("AutosarExplorer Exec64 opened: " + file, Open(Explorer, file));
         }
 
         [Fact]
         public void Autosar3FileOpensInExec32Build()
         {
             string file = Arxml("model.arxml", "3_2_1");
-            Assert.Equal("AutosarExplorer Exec32 opened: " + file, Open(Path.Combine(Stubs, "AutosarExplorer"), file));
+            Assert.Equal("AutosarExplorer Exec32 opened: " + file, Open(Explorer, file));
         }
 
         [Fact]
@@ -75,8 +76,8 @@ namespace AutosarToolSelector.Tests
         [Fact]
         public void NoArgumentOrOtherSuffixStartsNothing()
         {
-            Assert.Equal("", Open(Path.Combine(Stubs, "AutosarExplorer"), Arxml("model.xml", "4-2-2")));
-            Assert.Equal("", Open(Path.Combine(Stubs, "AutosarExplorer")));
+            Assert.Equal("", Open(Explorer, Arxml("model.xml", "4-2-2")));
+            Assert.Equal("", Open(Explorer));
         }
     }
 }
