@@ -61,7 +61,7 @@ namespace AutosarToolSelector.Tests
         public void Autosar4FileOpensInExec32BuildWhenNoExec64IsInstalled()
         {
             string exec32 = Directory.CreateDirectory(Path.Combine(dir, "install/Exec32")).FullName;
-            File.Copy(Path.Combine(Stubs, "AutosarExplorer/Exec32/AutosarExplorer.exe"), Path.Combine(exec32, "AutosarExplorer.exe"));
+            File.Copy(Path.Combine(Explorer, "Exec32/AutosarExplorer.exe"), Path.Combine(exec32, "AutosarExplorer.exe"));
             string file = Arxml("model.arxml", "4_0_3");
             Assert.Equal("AutosarExplorer Exec32 opened: " + file, Open(Path.Combine(dir, "install"), file));
         }
