@@ -53,7 +53,16 @@ namespace AutosarToolSelector
             {
                 return AutosarVersion.Unknown;
             }
-            var doc = new XPathDocument(filename);
+            XPathDocument doc;
+            try
+            {
+                doc = new XPathDocument(filename);
+            }
+            catch (XmlException)
+            {
+                // A file that is not well-formed XML has no readable version.
+                return AutosarVersion.Unknown;
+            }
             var navigator = doc.CreateNavigator();
             XmlNamespaceManager namespaceManager = CreateNamespaceResolver(navigator);
             // The attribute is found by local name, so schemaLocation is read under any prefix or

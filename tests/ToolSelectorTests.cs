@@ -71,6 +71,8 @@ namespace AutosarToolSelector.Tests
         {
             string file = Arxml("model.arxml", "4-2-2");
             Assert.Equal("notepad opened: " + file, Open(null, file));
+            File.WriteAllText(file, "<AUTOSAR");
+            Assert.Equal("notepad opened: " + file, Open(null, file));
         }
 
         [Fact]
