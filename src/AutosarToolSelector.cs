@@ -126,9 +126,9 @@ namespace AutosarToolSelector
         /// <returns>Indication if successful</returns>
         public bool OpenAutosarExplorer(String filename)
         {
-            // The suffix test is case-sensitive and culture-dependent, so ".ARXML" files are not
-            // opened and the method returns false.
-            if (filename.EndsWith(".arxml"))
+            // The suffix test ignores case, as Windows does for extensions, so ".ARXML" files are
+            // opened too.
+            if (filename.EndsWith(".arxml", StringComparison.OrdinalIgnoreCase))
             {
                 //check for version
                 AutosarVersion version = GetFileVersion(filename);
