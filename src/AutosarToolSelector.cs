@@ -182,12 +182,14 @@ namespace AutosarToolSelector
             string keyPath = "SOFTWARE\\Vector\\AutosarExplorer";
             string valueName = "Path";
 
-            RegistryKey autosarKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
 
-            autosarKey = autosarKey.OpenSubKey(keyPath);
+            RegistryKey autosarKey = baseKey.OpenSubKey(keyPath);
+            baseKey.Close();
             if (autosarKey != null)
             {
                 object strObj = autosarKey.GetValue(valueName);
+                autosarKey.Close();
                 if (strObj != null)
                 {
                     string tempPath = strObj.ToString();
@@ -222,7 +224,10 @@ namespace AutosarToolSelector
             info.Arguments = string.Format("\"{0}\"", args);
             proc.StartInfo = info;
 
-            return proc.Start();
+            using (proc)
+            {
+                return proc.Start();
+            }
         }
     }
 }
