@@ -73,7 +73,7 @@ namespace AutosarToolSelector
                 return AutosarVersion.Unknown;
             }
             string schemaLocation = node.Value;
-            return ReadASR4Version(schemaLocation);
+            return ReadAutosarVersion(schemaLocation);
         }
 
         private XmlNamespaceManager CreateNamespaceResolver(XPathNavigator docNavigator)
@@ -94,7 +94,7 @@ namespace AutosarToolSelector
         /// </summary>
         /// <param name="schemaLocation">schemaLocaton of arxml which should be evaluated</param>
         /// <returns>Versionenum "AutosarVersion"</returns>
-        private AutosarVersion ReadASR4Version(string schemaLocation)
+        private AutosarVersion ReadAutosarVersion(string schemaLocation)
         {
              // The pattern needs a single digit, then one or more '-' or '_', a digit, more
              // separators, and a digit, so "4-2-2" and "4__0_3" match as well as "4_0_3". Only the
